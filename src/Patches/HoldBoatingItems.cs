@@ -166,7 +166,7 @@ namespace KingFishersIslandTools.Patches
 			Creature creature = item.Creature;
 			if (creature != null && !creature.IsDead)
 			{
-				if (creature.BossType != BossType.none || item.Bird != null) return false;
+				if (creature.BossType != BossType.None || item.Bird != null) return false;
 			}
 
 			return item.Rig != null && !sync.IsFloating && !GameFrozen(sync) && !GameFixed(sync);

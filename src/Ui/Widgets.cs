@@ -630,7 +630,7 @@ namespace KingFishersIslandTools.Ui
             // top-left corner and it grows down and to the right with its text.
             _box.anchorMin = _box.anchorMax = new Vector2(0f, 1f);
             _box.pivot = new Vector2(0f, 1f);
-            Make.Row(_box, padding: Make.Pad(9, 9, 6, 6));
+            Make.Row(_box, 0f, Make.Pad(9, 9, 6, 6));
             var fit = _box.gameObject.AddComponent<ContentSizeFitter>();
             fit.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
             fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
