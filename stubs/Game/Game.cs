@@ -30,7 +30,6 @@ public static class Game
         new GameObject("BoatManager").AddComponent<BoatManager>();
 
         Player me = Spawn(net.ClientManager.Connection, steamId, name);
-        Player.LocalPlayer = me;
         SteamManager.CurrentLobbyID = new CSteamID(steamId + 1);
         SteamMatchmaking.SetLobbyOwner(SteamManager.CurrentLobbyID, new CSteamID(steamId));
         new GameObject("Server").AddComponent<Server>().StartServer();
@@ -53,6 +52,8 @@ public static class Game
         body.AddComponent<PlayerDying>();
         body.AddComponent<PlayerMovement>();
         SteamFriends.Names[steamId] = name;
+        // The player of this process's own connection is its local player.
+        if (owner != null && owner.IsLocalClient) Player.LocalPlayer = player;
         PlayerManager.Add(player);
         return player;
     }
