@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using FishNet.Managing;
 using KingFishersIslandTools.Features;
@@ -56,6 +57,29 @@ namespace KingFishersIslandTools.Tests
                 .Invoke(gate, new object[] { again.ClientManager.Connection });
             Assert.Empty(gate.Accepted);
             Assert.Contains("banned", gate.Rejected[again.ClientManager.Connection]);
+        }
+
+        private static string[] Notices()
+        {
+            Transform canvas = GameObject.Find("King Fisher's Island Tools Notices").transform;
+            return canvas.Cast<Transform>().Where(card => card.gameObject.activeSelf)
+                .Select(card => World.Text(card, "Name") + " " + World.Text(card, "Word")).ToArray();
+        }
+
+        [Fact]
+        public void JoinAndLeaveAreNoticedAndTheLeaverLeavesTheLedger()
+        {
+            World.Host();
+            Player guest = World.Guest(7501, "Netmaker", out _);
+            Assert.Equal(new[] { "Netmaker joined" }, Notices());
+
+            Ledger.Set(guest.SteamID, 2);
+            guest.Vitals.LowerFullness(30f);
+            Assert.Equal(100f, guest.Vitals.Fullness);
+            PlayerManager.Remove(guest);
+            Loop.Run(2);
+            Assert.Contains("Netmaker left", Notices());
+            Assert.False(Ledger.Has(guest, 2));
         }
     }
 }
