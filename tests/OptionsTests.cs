@@ -63,5 +63,33 @@ namespace KingFishersIslandTools.Tests
             Prefs.InfiniteCash.Value = false;
             Assert.Equal(0, MoneyManager.Money);
         }
+
+        [Fact]
+        public void PerkCatchAndHeadRowsReachTheirPatches()
+        {
+            Player me = World.Host();
+            new GameObject("Fish").AddComponent<Item>();
+            Flip("Hunger");
+            Flip("Poison");
+            Flip("Safe");
+            Flip("Head");
+            me.Vitals.LowerFullness(30f);
+            me.Vitals.ApplyNewPoison(5f);
+            Assert.Equal(100f, me.Vitals.Fullness);
+            me.Vitals.ApplyNewFire(5f);
+            Assert.Equal(0f, me.Vitals._syncedPoison.Value + me.Vitals._syncedFire.Value);
+            Assert.Null(ItemManager.AvailableItemForBird(Vector3.zero));
+            KillScoreCalculator score = new GameObject("Score").AddComponent<KillScoreCalculator>();
+            Assert.Equal("Headshot", score.GetRangedBonuses(null, false)[0].Name);
+            Assert.Equal("Headshot", score.GetMeleeBonuses(null, false)[0].Name);
+
+            Flip("Head");
+            Flip("Hunger");
+            Flip("Poison");
+            Flip("Safe");
+            me.Vitals.LowerFullness(30f);
+            Assert.Equal(70f, me.Vitals.Fullness);
+            Assert.NotNull(ItemManager.AvailableItemForBird(Vector3.zero));
+        }
     }
 }

@@ -9,8 +9,12 @@ namespace KingFishersIslandTools.Patches
     {
         private const float HeadWorth = 1.25f;
 
-        [HarmonyPatch(typeof(KillScoreCalculator), "GetRangedBonuses")]
-        [HarmonyPatch(typeof(KillScoreCalculator), "GetMeleeBonuses")]
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        {
+            yield return AccessTools.Method(typeof(KillScoreCalculator), "GetRangedBonuses");
+            yield return AccessTools.Method(typeof(KillScoreCalculator), "GetMeleeBonuses");
+        }
+
         [HarmonyPostfix]
         private static void Add(List<Bonus> __result)
         {

@@ -40,8 +40,12 @@ namespace KingFishersIslandTools.Patches
     [HarmonyPatch]
     internal static class PoisonGuard
     {
-        [HarmonyPatch(typeof(PlayerVitals), "ApplyNewPoison")]
-        [HarmonyPatch(typeof(PlayerVitals), "ApplyNewFire")]
+        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        {
+            yield return AccessTools.Method(typeof(PlayerVitals), "ApplyNewPoison");
+            yield return AccessTools.Method(typeof(PlayerVitals), "ApplyNewFire");
+        }
+
         [HarmonyPrefix]
         private static bool Skip(PlayerVitals __instance)
         {
