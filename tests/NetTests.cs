@@ -33,11 +33,7 @@ namespace KingFishersIslandTools.Tests
             Switches.Set(Row.God, false);
 
             // The client's own game joins the host's session; its player's arrival says hello.
-            NetworkManager peer = new GameObject("Peer").AddComponent<NetworkManager>();
-            peer.ConnectTo(hostNet, "7201");
-            As(peer, null);
-            new GameObject("Server").AddComponent<Server>().StartServer();
-            Player guest = Game.Spawn(peer.ClientManager.Connection, 7201, "Skipper");
+            Player guest = Game.Join(hostNet, 7201, "Skipper", out NetworkManager peer);
             Assert.False(Session.FunctionsOnline);
 
             As(hostNet, host);
@@ -73,8 +69,7 @@ namespace KingFishersIslandTools.Tests
         {
             Player host = World.Host();
             host.Vitals.TakeDamage(40f);
-            NetworkManager stranger = new GameObject("Stranger").AddComponent<NetworkManager>();
-            stranger.ConnectTo(InstanceFinder.NetworkManager, "7301");
+            PlayerManager.Remove(World.Guest(7301, "Stranger", out NetworkManager stranger));
             stranger.ClientManager.Broadcast(new IslandNote { Kind = IslandNote.Heal, Value = host.ObjectId });
             Loop.Run(2);
             Assert.Equal(60f, host.Vitals.Health);

@@ -51,8 +51,7 @@ namespace KingFishersIslandTools.Tests
 
             // The banned player's next try at joining is turned away at the lobby.
             SteamLobbyAuthenticator gate = new GameObject("Gate").AddComponent<SteamLobbyAuthenticator>();
-            NetworkManager again = new GameObject("Again").AddComponent<NetworkManager>();
-            again.ConnectTo(FishNet.InstanceFinder.NetworkManager, "7003");
+            World.Guest(7003, "Deckhand", out NetworkManager again);
             typeof(SteamLobbyAuthenticator).GetMethod("OnRemoteConnection", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(gate, new object[] { again.ClientManager.Connection });
             Assert.Empty(gate.Accepted);

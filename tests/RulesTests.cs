@@ -35,11 +35,7 @@ namespace KingFishersIslandTools.Tests
             World.Host();
             Assert.True(Switches.CanSwitch(Row.Cash));
 
-            NetworkManager peer = new GameObject("Peer").AddComponent<NetworkManager>();
-            peer.ConnectTo(InstanceFinder.NetworkManager, "7401");
-            Player guest = Game.Spawn(peer.ClientManager.Connection, 7401, "Bosun");
-            InstanceFinder.NetworkManager = peer;
-            Player.LocalPlayer = guest;
+            Game.Join(InstanceFinder.NetworkManager, 7401, "Bosun", out _);
             Assert.False(Switches.CanSwitch(Row.Hunger));
 
             Session.RulesArrived(Switches.PerkOf(Row.Hunger));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using KingFishersIslandTools.Core;
 using UnityEngine;
@@ -15,6 +16,8 @@ namespace KingFishersIslandTools.Tests
             Assert.Contains("ready (23 patches). Press F5 to open the Options Viewer.", World.StartLog);
         }
 
+        private static IEnumerable<Transform> Below(Transform root) => root.Cast<Transform>().SelectMany(child => Below(child).Prepend(child));
+
         [Fact]
         public void ViewerKeyOpensTheViewerWithItsRows()
         {
@@ -26,8 +29,15 @@ namespace KingFishersIslandTools.Tests
             Transform forAll = World.Find(viewer, "ForAll", "Inner");
             Assert.Equal(new[] { "God", "Hunger", "Poison", "Ammo", "Head", "Shot", "Drip", "Bite", "Bait", "Keep", "Boat" },
                 Enumerable.Range(0, forYou.childCount).Select(i => forYou.GetChild(i).gameObject.name));
-            Assert.Equal(new[] { "Cash", "Gull", "Safe", "Bet", "Freeze", "Money" },
+            Assert.Equal(new[] { "Cash", "Gull", "Safe", "Bet", "Money" },
                 Enumerable.Range(0, forAll.childCount).Select(i => forAll.GetChild(i).gameObject.name));
+            Assert.All(forAll.Cast<Transform>(), line => Assert.NotEmpty(World.Text(line, "Name")));
+            Assert.Equal("(all)", World.Text(forAll, "Money", "Who"));
+
+            // Every row, world line and the header carry their picture.
+            Transform[] pictures = Below(viewer).Where(node => node.gameObject.name == "Icon" || node.gameObject.name == "Logo").ToArray();
+            Assert.Equal(29, pictures.Length);
+            Assert.All(pictures, node => Assert.NotNull(node.GetComponent<UnityEngine.UI.Image>().sprite));
 
             Loop.Run(30);
             World.Press(Key.F5);

@@ -78,6 +78,7 @@ namespace KingFishersIslandTools.Tests
             Assert.True(box.activeSelf);
             Loop.Run(80);
             Assert.Matches("^[0-9]+$", World.Text(box.transform, "Fps"));
+            Assert.Equal("Game font", World.Part<TMPro.TMP_Text>(box.transform, "Fps").font.name);
 
             World.Click(World.Open(), "ServerPage", "Stats", "Switch");
             Assert.False(box.activeSelf);

@@ -35,6 +35,7 @@ namespace KingFishersIslandTools.Tests
             new GameObject("BepInEx_Manager").AddComponent<IslandPlugin>();
             Console.SetOut(console);
             StartLog = log.ToString();
+            Game.Title();
             Loop.Run(2);
         }
 
@@ -62,10 +63,7 @@ namespace KingFishersIslandTools.Tests
         /// <summary>A player joining the host from their own peer.</summary>
         internal static Player Guest(ulong id, string name, out NetworkManager peer)
         {
-            NetworkManager host = InstanceFinder.NetworkManager;
-            peer = new GameObject("Peer " + name).AddComponent<NetworkManager>();
-            peer.ConnectTo(host, id.ToString());
-            Player guest = Game.Spawn(peer.ClientManager.Connection, id, name);
+            Player guest = Game.Arrive(InstanceFinder.NetworkManager, id, name, out peer);
             Loop.Run(2);
             return guest;
         }

@@ -2,7 +2,7 @@ namespace KingFishersIslandTools.Core
 {
     /// <summary>
     /// The Options Viewer's rows in the order it builds them: For You runs from God to Boat, For
-    /// All from Cash to Money, and Wave and Stats sit on the server tab.
+    /// All from Cash to Money, Freeze sits on the world tab, and Wave and Stats on the server tab.
     /// </summary>
     internal enum Row
     {
@@ -22,8 +22,8 @@ namespace KingFishersIslandTools.Core
         Gull,
         Safe,
         Bet,
-        Freeze,
         Money,
+        Freeze,
         Stats
     }
 

@@ -113,8 +113,8 @@ namespace KingFishersIslandTools.Core
                 "No gulls", "Gulls stop spawning.",
                 "Safe catch", "Gulls find nothing to steal.",
                 "Bets", "Who the bets count for.",
-                "Hold boat cargo", "Loose items stay put on the moving boat.",
                 "Money", "Add or take dollars and euros.",
+                "Hold boat cargo", "Loose items stay put on the moving boat.",
                 "Stats box", "Shows frames per second and time played.",
             },
             _acts = new[]
@@ -176,8 +176,8 @@ namespace KingFishersIslandTools.Core
                 "Keine Möwen", "Es erscheinen keine Möwen mehr.",
                 "Sicherer Fang", "Möwen finden nichts zum Stehlen.",
                 "Wetten", "Für wen die Wetten zählen.",
-                "Bootsladung halten", "Lose Sachen bleiben auf dem fahrenden Boot liegen.",
                 "Geld", "Dollar und Euro hinzufügen oder abziehen.",
+                "Bootsladung halten", "Lose Sachen bleiben auf dem fahrenden Boot liegen.",
                 "Statistik", "Zeigt Bilder pro Sekunde und Spielzeit.",
             },
             _acts = new[]

@@ -208,7 +208,7 @@ public sealed class LocalizedString
 public class LocalizationManager : MonoBehaviour
 {
     private static LocalizationManager _instance;
-    private TMP_FontAsset _defaultFontAsset;
+    private TMP_FontAsset _defaultFontAsset = new TMP_FontAsset { name = "Game font" };
     public static LocalizedString HeadshotLocalized = new LocalizedString("Headshot");
     private void Awake() => _instance = this;
 }

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the BepInEx loader's part in starting the plug-in: it adds the plug-in's component
- * to a game object, which runs its Awake, then turns the stand-in engine's frame loop. Each typed
- * line is a key to press (F5, J, Escape, ...), "host" to start a hosted world, or "quit".
+ * to a game object, which runs its Awake, lets the game reach its title, then turns the stand-in
+ * engine's frame loop. Each typed line is a key to press (F5, J, Escape, ...), "host" to start a
+ * hosted world, or "quit".
  */
 using System;
 using KingFishersIslandTools.Core;
@@ -15,6 +16,7 @@ internal static class Loader
     private static void Main()
     {
         new GameObject("BepInEx_Manager").AddComponent<IslandPlugin>();
+        Game.Title();
         Loop.Run(2);
         Console.WriteLine("Type a key name to press it, \"host\" to start a hosted world, or \"quit\".");
         string line;
