@@ -2,7 +2,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using FishNet;
-using FishNet.Managing;
 using KingFishersIslandTools.Core;
 using KingFishersIslandTools.Features;
 using UnityEngine;
