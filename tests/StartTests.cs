@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using KingFishersIslandTools.Core;
+using KingFishersIslandTools.Ui;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -39,7 +40,12 @@ namespace KingFishersIslandTools.Tests
             Assert.Equal(29, pictures.Length);
             Assert.All(pictures, node => Assert.NotNull(node.GetComponent<UnityEngine.UI.Image>().sprite));
 
+            // A motion whose callback plays it again is stepped through the second play too.
+            int ends = 0;
+            Motion again = new Motion(_ => { });
+            again.Play(0f, 1f, 0.1f, Curve.Linear, () => again.Play(0f, 1f, 0.1f, Curve.Linear, () => ends++));
             Loop.Run(30);
+            Assert.Equal(1, ends);
             World.Press(Key.F5);
             Assert.Null(World.Viewer);
         }

@@ -55,11 +55,14 @@ internal static class Marks
             return;
         }
 
+        Texture2D source = null;
+        Material material = null;
+        TMP_SpriteAsset asset = null;
         try
         {
             // Each picture gets one cell of width and the sheet is one cell high, so two pictures
             // give 128 by 64, with mipmaps.
-            Texture2D source = new(Cell * Pictures.Length, Cell, TextureFormat.RGBA32, true)
+            source = new(Cell * Pictures.Length, Cell, TextureFormat.RGBA32, true)
             {
                 wrapMode = TextureWrapMode.Clamp,
                 filterMode = FilterMode.Trilinear,
@@ -97,14 +100,14 @@ internal static class Marks
                 return;
             }
 
-            Material material = new(shader)
+            material = new(shader)
             {
                 hideFlags = HideFlags.HideAndDontSave,
             };
 
             material.SetTexture(ShaderUtilities.ID_MainTex, source);
 
-            TMP_SpriteAsset asset = ScriptableObject.CreateInstance<TMP_SpriteAsset>();
+            asset = ScriptableObject.CreateInstance<TMP_SpriteAsset>();
             asset.name = AssetName;
             asset.hideFlags = HideFlags.HideAndDontSave;
 
@@ -144,6 +147,16 @@ internal static class Marks
         catch (Exception ex)
         {
             IslandPlugin.Log.LogWarning("Text marks not ready: " + ex.Message);
+        }
+        finally
+        {
+            // What a failed try made is never unloaded by itself, so it goes before the next try.
+            if (Sheet == null)
+            {
+                if (asset != null) UnityEngine.Object.Destroy(asset);
+                if (material != null) UnityEngine.Object.Destroy(material);
+                if (source != null) UnityEngine.Object.Destroy(source);
+            }
         }
     }
 

@@ -3,7 +3,7 @@
  * a callback. Motions holds the motions that are running. Play starts or restarts a motion,
  * applies the start value at once and registers it. Motions.Advance, given the elapsed time, steps
  * each motion and drops those that finish. A finished motion applies its end value and then fires
- * its optional callback once.
+ * its optional callback once; a callback may play it again.
  */
 using System;
 using System.Collections.Generic;
@@ -87,11 +87,12 @@ internal sealed class Motion
         }
 
         Running = false;
-        // The callback is cleared before it runs, so it fires once.
+        // The callback is cleared before it runs, so it fires once. A callback that plays the
+        // motion again leaves it running, and so still listed.
         Action done = _then;
         _then = null;
         done?.Invoke();
-        return false;
+        return Running;
     }
 }
 
@@ -125,7 +126,7 @@ internal static class Motions
     }
 
     /// <summary>
-    /// Finishes every motion at once, so nothing is left running.
+    /// Finishes every motion at once; one that a callback plays again keeps running and stays listed.
     /// </summary>
     internal static void FinishAll()
     {
@@ -139,6 +140,6 @@ internal static class Motions
             }
         }
 
-        Active.Clear();
+        Active.RemoveAll(motion => !motion.Running);
     }
 }

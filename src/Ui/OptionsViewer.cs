@@ -2272,7 +2272,14 @@ namespace KingFishersIslandTools.Ui
                     continue;
                 }
 
-                PlayerLine line = shown < _people.Count ? _people[shown] : AddPerson();
+                if (shown == _people.Count)
+                {
+                    // A row made now takes the current texts, as the rows built at the start did.
+                    AddPerson();
+                    RelabelPlayers(Words.Current);
+                }
+
+                PlayerLine line = _people[shown];
                 shown++;
 
                 bool down = Roster.IsDown(player);
