@@ -63,7 +63,7 @@ namespace KingFishersIslandTools.Features
             // Binding writes the chosen keys back to the config, so a fallback replaces a bad
             // stored name.
             BindViewer(viewer);
-            Bind(boat);
+            BindBoat(boat);
         }
 
         internal static void Stop() { DropViewer(); DropBoat(); }
@@ -80,7 +80,7 @@ namespace KingFishersIslandTools.Features
             _viewer.Enable();
         }
 
-        internal static void Bind(Key key)
+        internal static void BindBoat(Key key)
         {
             DropBoat();
             BoatKey = key;

@@ -1170,7 +1170,7 @@ namespace KingFishersIslandTools.Ui
                 }
                 else
                 {
-                    Keys.Bind(key);
+                    Keys.BindBoat(key);
                 }
 
                 EndCapture(null);
