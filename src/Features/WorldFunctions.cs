@@ -283,8 +283,8 @@ namespace KingFishersIslandTools.Features
             float cell = Mathf.Clamp(widest + CellGap, SmallestCell, LargestCell);
             // Example with 10 items: 3 columns, laid out 2 across, and reach is one cell, which is
             // half the grid width.
-            int perSpot = Mathf.CeilToInt(_lots.Count / Layers);
-            int across = Mathf.CeilToInt(Mathf.Sqrt(perSpot));
+            int columns = Mathf.CeilToInt(_lots.Count / Layers);
+            int across = Mathf.CeilToInt(Mathf.Sqrt(columns));
             float reach = across * cell * 0.5f;
 
             // From the feet, not the camera, so looking down never throws far.
@@ -296,25 +296,25 @@ namespace KingFishersIslandTools.Features
 
             // The grid runs sideways at right angles to the facing, each column
             // stacking up from its own floor.
-            Vector3 across2 = new Vector3(ahead.z, 0f, -ahead.x);
-            float[] floors = new float[perSpot];
-            float[] rise = new float[perSpot];
+            Vector3 right = new Vector3(ahead.z, 0f, -ahead.x);
+            float[] floors = new float[columns];
+            float[] rise = new float[columns];
             int done = 0;
 
             for (int i = 0; i < _lots.Count; i++)
             {
                 Lot lot = _lots[i];
-                // Item i goes into column i mod perSpot at layer i / perSpot. With perSpot 3 and
+                // Item i goes into column i mod columns at layer i / columns. With 3 columns and
                 // across 2, columns 0, 1 and 2 sit at half a cell left-near, right-near and
                 // left-far of the spot, and the right-far cell stays empty.
-                int column = i % perSpot;
+                int column = i % columns;
                 float sideways = ((column % across) - (across - 1) * 0.5f) * cell;
                 float beyond = ((column / across) - (across - 1) * 0.5f) * cell;
-                Vector3 point = spot + across2 * sideways + ahead * beyond;
+                Vector3 point = spot + right * sideways + ahead * beyond;
 
-                // The first perSpot items are the first one in each column, so each column's floor
+                // Items below columns are the first one in each column, so each column's floor
                 // is probed once, from the spot's height.
-                if (i < perSpot)
+                if (i < columns)
                 {
                     floors[column] = Floor(point, spot.y, mask, out float under) ? under : spot.y;
                 }

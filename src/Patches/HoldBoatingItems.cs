@@ -111,10 +111,10 @@ namespace KingFishersIslandTools.Patches
 			if (Touched.Count > 0) ForgetTouches();
 
 			Vector3 at = hull.position;
-			Quaternion back = hull.rotation;
+			Quaternion toWorld = hull.rotation;
 			// TryHold gets this inverse to turn world poses into hull-local ones, and Keep gets
-			// back, the hull rotation, to turn them back.
-			Quaternion turn = Quaternion.Inverse(back);
+			// toWorld, the hull rotation, to turn them back.
+			Quaternion toHull = Quaternion.Inverse(toWorld);
 
 			BoatTrigger zone = __instance.BoatTrigger;
 			if (zone != null)
@@ -122,14 +122,14 @@ namespace KingFishersIslandTools.Patches
 				foreach (RigidbodySync sync in zone.ItemsOnBoat)
 				{
 					if (sync == null || Held.ContainsKey(sync) || Touched.ContainsKey(sync)) continue;
-					TryHold(sync, hull, at, turn);
+					TryHold(sync, hull, at, toHull);
 				}
 			}
 
 			Letting.Clear();
 			foreach (KeyValuePair<RigidbodySync, Hold> pair in Held)
 			{
-				if (!Keep(pair.Value, at, back)) Letting.Add(pair.Key);
+				if (!Keep(pair.Value, at, toWorld)) Letting.Add(pair.Key);
 			}
 			for (int i = 0; i < Letting.Count; i++)
 			{
@@ -172,7 +172,7 @@ namespace KingFishersIslandTools.Patches
 			return item.Rig != null && !sync.IsFloating && !GameFrozen(sync) && !GameFixed(sync);
 		}
 
-		private static void TryHold(RigidbodySync sync, Rigidbody hull, Vector3 at, Quaternion back)
+		private static void TryHold(RigidbodySync sync, Rigidbody hull, Vector3 at, Quaternion toHull)
 		{
 			Item item = ItemOf(sync);
 			if (!Loose(item, sync)) return;
@@ -200,8 +200,8 @@ namespace KingFishersIslandTools.Patches
 				Item = item,
 				Sync = sync,
 				Body = body,
-				Position = back * (body.position - at),
-				Rotation = back * body.rotation
+				Position = toHull * (body.position - at),
+				Rotation = toHull * body.rotation
 			};
 
 			ItemExtraRigidbody[] spare = item.ExtraRigs;
@@ -215,8 +215,8 @@ namespace KingFishersIslandTools.Patches
 				Rigidbody part = spare[i] != null ? spare[i].Rig : null;
 				hold.Parts[i] = part;
 				if (part == null) continue;
-				hold.PartPositions[i] = back * (part.position - at);
-				hold.PartRotations[i] = back * part.rotation;
+				hold.PartPositions[i] = toHull * (part.position - at);
+				hold.PartRotations[i] = toHull * part.rotation;
 				// Recorded so LetGo only clears kinematic on parts this code turned kinematic.
 				hold.PartsWereKinematic[i] = part.isKinematic;
 			}
@@ -227,7 +227,7 @@ namespace KingFishersIslandTools.Patches
 		/// <summary>
 		/// A false result makes Step release the item.
 		/// </summary>
-		private static bool Keep(Hold hold, Vector3 at, Quaternion turn)
+		private static bool Keep(Hold hold, Vector3 at, Quaternion toWorld)
 		{
 			RigidbodySync sync = hold.Sync;
 			if (sync == null || hold.Body == null || !Loose(hold.Item, sync)) return false;
@@ -244,16 +244,16 @@ namespace KingFishersIslandTools.Patches
 			if (!sync.IsSendingUpdates) SetSending(sync, true);
 			if (!hold.Body.isKinematic) sync.SetKinematic(true);
 
-			hold.Body.MovePosition(at + turn * hold.Position);
-			hold.Body.MoveRotation(turn * hold.Rotation);
+			hold.Body.MovePosition(at + toWorld * hold.Position);
+			hold.Body.MoveRotation(toWorld * hold.Rotation);
 
 			for (int i = 0; i < hold.Parts.Length; i++)
 			{
 				Rigidbody part = hold.Parts[i];
 				if (part == null) continue;
 				if (!part.isKinematic) part.isKinematic = true;
-				part.MovePosition(at + turn * hold.PartPositions[i]);
-				part.MoveRotation(turn * hold.PartRotations[i]);
+				part.MovePosition(at + toWorld * hold.PartPositions[i]);
+				part.MoveRotation(toWorld * hold.PartRotations[i]);
 			}
 
 			return true;
@@ -340,7 +340,7 @@ namespace KingFishersIslandTools.Patches
 
 			ref Unity.Mathematics.half2 drive = ref DriveInput(__instance);
 			_kept = drive;
-			drive = new Unity.Mathematics.half2((Unity.Mathematics.half)0f, (Unity.Mathematics.half)Mathf.Max(0f, (float)drive.y));
+			drive = new Unity.Mathematics.half2((Unity.Mathematics.half)0f, (Unity.Mathematics.half)Mathf.Max(0f, drive.y));
 			Ui.InputGuard.Flag(false);
 			_lowered = true;
 		}

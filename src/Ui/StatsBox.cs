@@ -252,8 +252,8 @@ internal sealed class StatsBox : MonoBehaviour
         rim.rectTransform.offsetMin = new Vector2(-1f, -1f);
         rim.rectTransform.offsetMax = new Vector2(1f, 1f);
 
-        TextMeshProUGUI cap1 = Make.Text("FpsName", _card, 11.5f, Palette.Caption, true);
-        cap1.text = "FPS";
+        TextMeshProUGUI fpsName = Make.Text("FpsName", _card, 11.5f, Palette.Caption, true);
+        fpsName.text = "FPS";
         _fps = Value("Fps", out _fpsSize);
         Divider();
         _playedName = Make.Text("PlayedName", _card, 11.5f, Palette.Caption, true);
