@@ -9,6 +9,7 @@ namespace KingFishersIslandTools.Features
         private const float LastGap = 18f;
         private const float RingStep = 2f;
         private const int Directions = 12;
+        private const float TurnStep = 360f / Directions;
         private const float MinDepth = 2f;
         private const float ProbeHeight = 30f;
         private const float ProbeLength = 90f;
@@ -48,7 +49,7 @@ namespace KingFishersIslandTools.Features
                 for (int i = 0; i < Directions; i++)
                 {
                     int step = (i + 1) / 2;
-                    float around = forward + (i % 2 == 1 ? step : -step) * ProbeHeight;
+                    float around = forward + (i % 2 == 1 ? step : -step) * TurnStep;
                     Vector3 outward = Quaternion.Euler(0f, around, 0f) * Vector3.forward;
                     Vector3 spot = stand + outward * distance;
                     float water = WaterManager.GetWaterHeight(spot);
