@@ -140,7 +140,7 @@ internal static class Art
     /// sliced so it stretches to any size. Cached per radius and stroke.
     internal static Sprite Box(float radius, float stroke = 0f)
     {
-        const int scale = 4;
+        const int scale = Fine;
         string key = "box" + radius + "/" + stroke;
         if (Made.TryGetValue(key, out Sprite cached))
         {
@@ -264,7 +264,7 @@ internal static class Art
     /// A Gradient fills a bounding box, so over this shape it would show past the corners.
     internal static Sprite Aurora(float radius)
     {
-        const int scale = 4;
+        const int scale = Fine;
         // Fixed width of 384 pixels across which the colours run. The height comes from the radius
         // as in Box: radius 4 gives 36 rows.
         const int size = 384;
@@ -468,13 +468,13 @@ internal static class Art
         Color32[] pixels = new Color32[wide * tall];
         for (int x = 0; x < wide; x++)
         {
-            float across = x / (float)(wide - 1), t = 0f;
+            float across = x / (float)(wide - 1);
             int seg = 0;
             // Finds the stop segment holding this column. Seg stops at 3, so the last segment
             // spans 0.7 to 1. Example: 0.5 across lands in segment 2 (0.45 to 0.7) with t = 0.2,
             // one fifth of the way from teal to violet.
             while (seg < at.Length - 2 && across > at[seg + 1]) { seg++; }
-            t = Mathf.InverseLerp(at[seg], at[seg + 1], across);
+            float t = Mathf.InverseLerp(at[seg], at[seg + 1], across);
             Color a = hues[seg], b = hues[seg + 1];
             // The end stops are transparent black: take the neighbour's colour so
             // the fade does not run through black.
@@ -519,7 +519,7 @@ internal static class Art
         // picture scales whole. A missing texture returns null without adding a sprite to the
         // cache.
         cached = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height),
-            new Vector2(0.5f, 0.5f), 400f, 0, SpriteMeshType.FullRect);
+            new Vector2(0.5f, 0.5f), 100f * Fine, 0, SpriteMeshType.FullRect);
         cached.hideFlags = HideFlags.HideAndDontSave;
         Made[key] = cached;
         return cached;

@@ -18,10 +18,6 @@ namespace KingFishersIslandTools.Ui
     /// Opened with the key set in the language box.</summary>
     internal sealed class OptionsViewer : MonoBehaviour
     {
-        public OptionsViewer()
-        {
-        }
-
         private const float NarrowestWidth = 460f;
         private const float HomeLeft = 40f;
         private const float HomeTop = 60f;
