@@ -15,7 +15,6 @@ using FishNet.Managing.Client;
 using FishNet.Managing.Logging;
 using FishNet.Managing.Server;
 using FishNet.Object;
-using FishNet.Serializing;
 using FishNet.Transporting;
 using UnityEngine;
 

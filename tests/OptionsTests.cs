@@ -1,5 +1,4 @@
 using KingFishersIslandTools.Core;
-using KingFishersIslandTools.Features;
 using UnityEngine;
 using Xunit;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using KingFishersIslandTools.Core;
 using KingFishersIslandTools.Ui;
 using UnityEngine;
 using UnityEngine.InputSystem;

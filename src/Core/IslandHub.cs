@@ -8,11 +8,8 @@
  * an error skips only the rest of that handler.
  */
 using System;
-using BepInEx;
-using FishNet;
 using KingFishersIslandTools.Features;
 using KingFishersIslandTools.Net;
-using KingFishersIslandTools.Patches;
 using KingFishersIslandTools.Ui;
 using UnityEngine;
 

@@ -5,7 +5,6 @@
  */
 using System.Collections.Generic;
 using HarmonyLib;
-using KingFishersIslandTools.Core;
 
 namespace KingFishersIslandTools.Features
 {

@@ -8,7 +8,6 @@
  */
 using System;
 using BepInEx.Configuration;
-using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using KingFishersIslandTools.Core;

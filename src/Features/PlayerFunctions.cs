@@ -7,7 +7,6 @@
  */
 using System.Collections.Generic;
 using UnityEngine;
-using FishNet.Connection;
 using FishNet.Managing.Logging;
 using FishNet.Managing.Server;
 using KingFishersIslandTools.Core;

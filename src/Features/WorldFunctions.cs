@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using FishNet;
-using FishNet.Connection;
 using HarmonyLib;
 using KingFishersIslandTools.Core;
 using KingFishersIslandTools.Net;

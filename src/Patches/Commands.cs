@@ -1,7 +1,5 @@
 using HarmonyLib;
-using KingFishersIslandTools.Core;
 using Steamworks;
-using UnityEngine;
 
 namespace KingFishersIslandTools.Patches
 {

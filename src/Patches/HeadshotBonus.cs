@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using KingFishersIslandTools.Core;
 
 namespace KingFishersIslandTools.Patches
 {

@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using FishNet.Object;
 using HarmonyLib;
 using KingFishersIslandTools.Core;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using KingFishersIslandTools.Core;
-using UnityEngine;
 
 namespace KingFishersIslandTools.Patches
 {

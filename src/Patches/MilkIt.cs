@@ -1,6 +1,4 @@
 using HarmonyLib;
-using KingFishersIslandTools.Core;
-using UnityEngine;
 
 namespace KingFishersIslandTools.Patches
 {

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using KingFishersIslandTools.Core;
 
 namespace KingFishersIslandTools.Patches
 {

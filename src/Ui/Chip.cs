@@ -6,7 +6,6 @@
  * over the chip.
  */
 using System;
-using KingFishersIslandTools.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

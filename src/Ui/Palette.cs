@@ -5,10 +5,7 @@
  * Fields that need transparency are built from fractions of 255 with an explicit alpha, because
  * Hex always gives full opacity.
  */
-using KingFishersIslandTools.Core;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace KingFishersIslandTools.Ui;
 

@@ -6,7 +6,6 @@
  * run before Follow or Step, because both use the thumb it creates. ScrollPass lets a child
  * surface forward wheel events to the nearest SmoothScroll above it.
  */
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

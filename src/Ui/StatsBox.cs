@@ -8,7 +8,6 @@
  * viewer is open, and Save writes it to Prefs.
  */
 using System;
-using BepInEx.Configuration;
 using KingFishersIslandTools.Core;
 using TMPro;
 using UnityEngine;
