@@ -41,8 +41,8 @@ internal sealed class Notices : MonoBehaviour
     private const float NameWidth = 260f;
     private const float LookEvery = 0.5f;
     /// <summary>
-    /// Serves as the easing rate per second and as a size for the shade; at 60 fps the per-frame
-    /// easing share is 1 - e^(-14/60), about 0.21.
+    /// The easing rate per second; at 60 fps the per-frame easing share is 1 - e^(-14/60), about
+    /// 0.21.
     /// </summary>
     private const float Glide = 14f;
     private const int SortOrder = 29990;
@@ -183,10 +183,10 @@ internal sealed class Notices : MonoBehaviour
         card.Fade = card.Rect.gameObject.AddComponent<CanvasGroup>();
         card.Fade.blocksRaycasts = false;
         card.Fade.interactable = false;
-        Image shade = Make.Layer("Shade", card.Rect, Art.Haze(20, Glide), Palette.Alpha(Color.black, .35f));
+        Image shade = Make.Layer("Shade", card.Rect, Art.Haze(20, 14), Palette.Alpha(Color.black, .35f));
         // The shadow reaches 14 units left, 22 down, 14 right and 6 up past the card.
         shade.rectTransform.offsetMin = new Vector2(-14, -22);
-        shade.rectTransform.offsetMax = new Vector2(Glide, 6);
+        shade.rectTransform.offsetMax = new Vector2(14, 6);
         Make.Layer("Back", card.Rect, Art.Box(20, 0f), Palette.Alpha(Palette.Panel, .86f));
         Image rim = Make.Layer("Rim", card.Rect, Art.Box(21, 1f), Palette.Alpha(Palette.PanelEdge, .18f));
         rim.rectTransform.offsetMin = new Vector2(-1, -1);
